@@ -1,0 +1,79 @@
+using System;
+using System.Text;
+using System.Net.Sockets;
+using System.Threading;
+using System.Net;
+
+namespace ChatRoomServer
+{
+    class Connection
+    {
+        private static TcpListener listener = new TcpListener(IPAddress.Any, 11000);
+        private Thread receive;
+        private TcpClient client;
+        private NetworkStream nwStream;
+        private string recMessage;
+        private bool recData = false;
+        private bool kill = false;
+
+        public Connection()
+        {
+        }
+
+        public void StartListening()
+        {
+            listener.Start();
+            client = listener.AcceptTcpClient();
+            nwStream = client.GetStream();
+            receive = new Thread(recHandler);
+            receive.Start();
+            Console.WriteLine("Connection active!");
+        }
+
+        public void killConnection()
+        {
+            kill = true;
+            receive.Abort();
+        }
+
+        public void send(string message)
+        {
+            Byte[] data = System.Text.Encoding.ASCII.GetBytes(message);
+            int length = data.Length;
+            nwStream.Write(data, 0, length);
+        }
+
+        public bool hasMessage()
+        {
+            return recData;
+        }
+
+        public string getMessage()
+        {
+            return recMessage;
+        }
+
+        public void gotMessage()
+        {
+            recData = false;
+        }
+
+        public void recHandler()
+        {
+            Console.WriteLine("Receiving thread active");
+            while (!kill)
+            {
+                Byte[] data = new Byte[client.ReceiveBufferSize];
+                int bytes = nwStream.Read(data, 0, client.ReceiveBufferSize);
+                if (bytes == 0)
+                {
+                    break;
+                }
+                string message = System.Text.Encoding.ASCII.GetString(data, 0, bytes);
+                Console.WriteLine("Received : " + message);
+                recMessage = message;
+                recData = true;
+            }
+        }
+    }
+}
