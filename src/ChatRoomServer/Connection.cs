@@ -38,6 +38,10 @@ namespace ChatRoomServer
 
         public void send(string message)
         {
+            if (kill)
+            {
+                return;
+            }
             Byte[] data = System.Text.Encoding.ASCII.GetBytes(message);
             int length = data.Length;
             nwStream.Write(data, 0, length);
@@ -67,6 +71,7 @@ namespace ChatRoomServer
                 int bytes = nwStream.Read(data, 0, client.ReceiveBufferSize);
                 if (bytes == 0)
                 {
+                    kill = true;
                     break;
                 }
                 string message = System.Text.Encoding.ASCII.GetString(data, 0, bytes);
