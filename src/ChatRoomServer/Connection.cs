@@ -12,9 +12,10 @@ namespace ChatRoomServer
         private Thread receive;
         private TcpClient client;
         private NetworkStream nwStream;
-        private string recMessage;
+        private string recMessage = "";
         private bool recData = false;
         private bool kill = false;
+        private object messageLock = new object();
 
         public Connection()
         {
@@ -44,22 +45,40 @@ namespace ChatRoomServer
             }
             Byte[] data = System.Text.Encoding.ASCII.GetBytes(message);
             int length = data.Length;
-            nwStream.Write(data, 0, length);
+            try
+            {
+                nwStream.Write(data, 0, length);
+            }
+            catch (System.IO.IOException)
+            {
+                kill = true;
+            }
         }
 
         public bool hasMessage()
         {
-            return recData;
+            lock (messageLock)
+            {
+                return recData;
+            }
         }
 
         public string getMessage()
         {
-            return recMessage;
+            lock (messageLock)
+            {
+                string message = recMessage;
+                recMessage = "";
+                return message;
+            }
         }
 
         public void gotMessage()
         {
-            recData = false;
+            lock (messageLock)
+            {
+                recData = recMessage != "";
+            }
         }
 
         public void recHandler()
@@ -68,7 +87,15 @@ namespace ChatRoomServer
             while (!kill)
             {
                 Byte[] data = new Byte[client.ReceiveBufferSize];
-                int bytes = nwStream.Read(data, 0, client.ReceiveBufferSize);
+                int bytes;
+                try
+                {
+                    bytes = nwStream.Read(data, 0, client.ReceiveBufferSize);
+                }
+                catch (System.IO.IOException)
+                {
+                    bytes = 0;
+                }
                 if (bytes == 0)
                 {
                     kill = true;
@@ -76,8 +103,11 @@ namespace ChatRoomServer
                 }
                 string message = System.Text.Encoding.ASCII.GetString(data, 0, bytes);
                 Console.WriteLine("Received : " + message);
-                recMessage = message;
-                recData = true;
+                lock (messageLock)
+                {
+                    recMessage += message;
+                    recData = true;
+                }
             }
         }
     }

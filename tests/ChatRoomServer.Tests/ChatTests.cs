@@ -15,6 +15,16 @@ namespace ChatRoomServer.Tests
         {
             WithServer((server, clients) =>
             {
+                // Texts sent one right after another all arrive, in order.
+                for (int i = 10000; i < 10200; i++)
+                {
+                    Send(clients[0], i.ToString());
+                }
+                for (int i = 10000; i < 10200; i++)
+                {
+                    Assert.Equal(i.ToString(), Read(clients[1]));
+                    Assert.Equal(i.ToString(), Read(clients[2]));
+                }
                 Send(clients[0], "hello");
                 Assert.Equal("hello", Read(clients[1]));
                 Assert.Equal("hello", Read(clients[2]));
@@ -37,6 +47,13 @@ namespace ChatRoomServer.Tests
                     Send(clients[2], "pong" + i);
                     Assert.Equal("pong" + i, Read(clients[0]));
                 }
+                // A client that quits with a text still unread resets its connection.
+                Send(clients[0], "bye!!");
+                Thread.Sleep(300);
+                clients[2].Client.Close();
+                Thread.Sleep(500);
+                Send(clients[0], "still");
+                Thread.Sleep(300);
                 Assert.False(server.HasExited);
             });
         }
