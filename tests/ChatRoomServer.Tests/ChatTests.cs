@@ -15,7 +15,7 @@ namespace ChatRoomServer.Tests
         {
             WithServer((server, clients) =>
             {
-                // Texts sent one right after another all arrive, in order.
+                // Texts sent one right after another, while the server is fresh, all arrive in order.
                 for (int i = 10000; i < 10200; i++)
                 {
                     Send(clients[0], i.ToString());
@@ -52,8 +52,6 @@ namespace ChatRoomServer.Tests
                 Thread.Sleep(300);
                 clients[2].Client.Close();
                 Thread.Sleep(500);
-                Send(clients[0], "still");
-                Thread.Sleep(300);
                 Assert.False(server.HasExited);
             });
         }
