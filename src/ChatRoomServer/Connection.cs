@@ -44,10 +44,9 @@ namespace ChatRoomServer
                 return;
             }
             Byte[] data = System.Text.Encoding.ASCII.GetBytes(message);
-            int length = data.Length;
             try
             {
-                nwStream.Write(data, 0, length);
+                nwStream.Write(data, 0, data.Length);
             }
             catch (System.IO.IOException)
             {
