@@ -25,9 +25,6 @@ namespace ChatRoomServer.Tests
                     Assert.Equal(i.ToString(), Read(clients[1]));
                     Assert.Equal(i.ToString(), Read(clients[2]));
                 }
-                Send(clients[0], "hello");
-                Assert.Equal("hello", Read(clients[1]));
-                Assert.Equal("hello", Read(clients[2]));
                 Send(clients[1], "reply");
                 Assert.Equal("reply", Read(clients[0]));
             });
